@@ -21,7 +21,7 @@ public abstract class Ambiente : IDisposable
     protected static readonly X509Certificate2 Certificado = new X509Certificate2(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "certificado.pfx"), "1234");
     protected readonly nfsecomum.IPluginSolucao Plugin = new plugins.plugin_webiss2();
     protected readonly string Url;
-    readonly prefeitura.ServicoNfse servico;
+    protected readonly prefeitura.ServicoNfse Servico;
     readonly string pastaAnterior = Environment.CurrentDirectory;
 
     protected Ambiente()
@@ -30,15 +30,15 @@ public abstract class Ambiente : IDisposable
         livre.Start();
         int porta = ((IPEndPoint)livre.LocalEndpoint).Port;
         livre.Stop();
-        servico = new prefeitura.ServicoNfse("http://127.0.0.1:" + porta + "/");
-        servico.Inicia();
+        Servico = new prefeitura.ServicoNfse("http://127.0.0.1:" + porta + "/");
+        Servico.Inicia();
         Url = "http://127.0.0.1:" + porta + "/ws/nfse.asmx";
         Environment.CurrentDirectory = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "webiss2-" + Guid.NewGuid().ToString("N"))).FullName;
     }
 
     public void Dispose()
     {
-        servico.Para();
+        Servico.Para();
         Environment.CurrentDirectory = pastaAnterior;
     }
 

@@ -111,18 +111,28 @@ namespace prefeitura
             switch (operacao)
             {
                 case "RecepcionarLoteRps":
-                    return RecepcionaLote(assinado, envio);
+                    return RecepcionaLote(assinado, envio, false);
+                case "RecepcionarLoteRpsSincrono":
+                    return RecepcionaLote(assinado, envio, true);
                 case "ConsultarLoteRps":
                     return ConsultaLote(envio);
+                case "ConsultarNfsePorRps":
+                    return ConsultaNfseRps(envio);
+                case "ConsultarNfsePorFaixa":
+                    return ConsultaNfseFaixa(envio);
                 case "CancelarNfse":
                     return Cancela(assinado, envio);
             }
             throw new InvalidOperationException("Operação desconhecida: " + operacao);
         }
 
-        string RecepcionaLote(XmlDocument assinado, XElement envio)
+        /// <summary>
+        /// Issues one NFS-e per RPS. The asynchronous answer gives the batch a protocol; the
+        /// synchronous one answers the notes themselves, with no protocol.
+        /// </summary>
+        string RecepcionaLote(XmlDocument assinado, XElement envio, bool sincrono)
         {
-            string raiz = "EnviarLoteRpsResposta";
+            string raiz = sincrono ? "EnviarLoteRpsSincronoResposta" : "EnviarLoteRpsResposta";
             if (!AssinaturasConferem(assinado))
                 return Documento(raiz, Mensagem("E1", "Assinatura digital inválida.", "Assine o lote e cada RPS com o certificado do prestador."));
             XElement lote = envio.Element(Nfse + "LoteRps");
@@ -147,9 +157,12 @@ namespace prefeitura
                 notas.Add(nota);
                 emitidas.Add(nota);
             }
+            XElement recebimento = new XElement(Nfse + "DataRecebimento", DataHora(DateTime.Now));
+            if (sincrono)
+                return Documento(raiz, lote.Element(Nfse + "NumeroLote"), recebimento, ListaNfse(emitidas));
             string protocolo = (lotes.Count + 1).ToString();
             lotes[protocolo] = emitidas;
-            return Documento(raiz, lote.Element(Nfse + "NumeroLote"), new XElement(Nfse + "DataRecebimento", DataHora(DateTime.Now)), new XElement(Nfse + "Protocolo", protocolo));
+            return Documento(raiz, lote.Element(Nfse + "NumeroLote"), recebimento, new XElement(Nfse + "Protocolo", protocolo));
         }
 
         string ConsultaLote(XElement envio)
@@ -159,6 +172,28 @@ namespace prefeitura
             if (!lotes.TryGetValue(envio.Element(Nfse + "Protocolo").Value, out lote) || lote[0].Prestador != prestador)
                 return Documento("ConsultarLoteRpsResposta", new XElement(Nfse + "Situacao", 1), Mensagem("E86", "Protocolo não encontrado para o prestador.", "Informe o protocolo recebido no envio do lote."));
             return Documento("ConsultarLoteRpsResposta", new XElement(Nfse + "Situacao", 4), ListaNfse(lote));
+        }
+
+        string ConsultaNfseRps(XElement envio)
+        {
+            string prestador = envio.Element(Nfse + "Prestador").Element(Nfse + "CpfCnpj").Value;
+            string rps = IdentificacaoRps(envio.Element(Nfse + "IdentificacaoRps"));
+            Nota nota = notas.FirstOrDefault(n => n.Prestador == prestador && n.Rps == rps);
+            if (nota == null)
+                return Documento("ConsultarNfseRpsResposta", Mensagem("E4", "RPS " + rps + " não encontrado.", "Informe um RPS enviado pelo prestador."));
+            return Documento("ConsultarNfseRpsResposta", CompNfse(nota));
+        }
+
+        string ConsultaNfseFaixa(XElement envio)
+        {
+            string prestador = envio.Element(Nfse + "Prestador").Element(Nfse + "CpfCnpj").Value;
+            XElement faixa = envio.Element(Nfse + "Faixa");
+            long inicial = long.Parse(faixa.Element(Nfse + "NumeroNfseInicial").Value);
+            long final = long.Parse(faixa.Element(Nfse + "NumeroNfseFinal").Value);
+            List<Nota> achadas = notas.Where(n => n.Prestador == prestador && n.Numero >= inicial && n.Numero <= final).ToList();
+            if (achadas.Count == 0)
+                return Documento("ConsultarNfseFaixaResposta", Mensagem("E180", "Nenhuma NFS-e de " + inicial + " a " + final + ".", "Informe uma faixa de notas emitidas."));
+            return Documento("ConsultarNfseFaixaResposta", ListaNfse(achadas));
         }
 
         string Cancela(XmlDocument assinado, XElement envio)
