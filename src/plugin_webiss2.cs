@@ -110,6 +110,7 @@ namespace plugins
             // request in the process, not just this service, and makes requests send the body
             // without waiting for a 100-Continue reply.
             System.Net.ServicePointManager.Expect100Continue = false;
+            System.Net.ServicePointManager.ServerCertificateValidationCallback = ValidaCertificado;
 
             if (url.StartsWith("https"))
             {
@@ -210,6 +211,7 @@ namespace plugins
             NfseWSService svcNFSe = new NfseWSService();
             svcNFSe.Url = url;
             System.Net.ServicePointManager.Expect100Continue = false;
+            System.Net.ServicePointManager.ServerCertificateValidationCallback = ValidaCertificado;
 
             if (url.StartsWith("https"))
             {
@@ -535,6 +537,7 @@ namespace plugins
                 NfseWSService svcNFSe = new NfseWSService();
                 svcNFSe.Url = url;
                 System.Net.ServicePointManager.Expect100Continue = false;
+                System.Net.ServicePointManager.ServerCertificateValidationCallback = ValidaCertificado;
 
                 if (url.StartsWith("https"))
                 {
@@ -664,6 +667,7 @@ namespace plugins
                 NfseWSService svcNFSe = new NfseWSService();
                 svcNFSe.Url = url;
                 System.Net.ServicePointManager.Expect100Continue = false;
+                System.Net.ServicePointManager.ServerCertificateValidationCallback = ValidaCertificado;
 
                 if (url.StartsWith("https"))
                 {
@@ -807,6 +811,7 @@ namespace plugins
                 NfseWSService svcNFSe = new NfseWSService();
                 svcNFSe.Url = url;
                 System.Net.ServicePointManager.Expect100Continue = false;
+                System.Net.ServicePointManager.ServerCertificateValidationCallback = ValidaCertificado;
 
                 if (url.StartsWith("https"))
                 {
@@ -873,6 +878,7 @@ namespace plugins
             NfseWSService svcNFSe = new NfseWSService();
             svcNFSe.Url = url;
             System.Net.ServicePointManager.Expect100Continue = false;
+            System.Net.ServicePointManager.ServerCertificateValidationCallback = ValidaCertificado;
 
             if (url.StartsWith("https"))
             {
@@ -1666,7 +1672,7 @@ namespace plugins
                         if (origem.IdentificacaoNfse.CpfCnpj != null)
                         {
                             destino.IdentificacaoNfse.CpfCnpj = new nfsetipos.tcCpfCnpj();
-                            destino.IdentificacaoNfse.CpfCnpj.ItemElementName = nfsetipos.ItemChoiceType.Cpf;
+                            destino.IdentificacaoNfse.CpfCnpj.ItemElementName = origem.IdentificacaoNfse.CpfCnpj.ItemElementName == ItemChoiceType.Cpf ? nfsetipos.ItemChoiceType.Cpf : nfsetipos.ItemChoiceType.Cnpj;
                             destino.IdentificacaoNfse.CpfCnpj.Item = origem.IdentificacaoNfse.CpfCnpj.Item;
                         }
                         destino.IdentificacaoNfse.InscricaoMunicipal = origem.IdentificacaoNfse.InscricaoMunicipal;
@@ -1799,11 +1805,11 @@ namespace plugins
                 nfseDest.ValoresNfse.AliquotaSpecified = false;
                 nfseDest.ValoresNfse.ValorIssSpecified = false;
                 nfseDest.ValoresNfse.ValorLiquidoNfse = (decimal)((decimal)orig.Servico.Valores.ValorServicos
-                            - (orig.Servico.Valores.ValorPisSpecified ? (decimal)0.00 : orig.Servico.Valores.ValorPis)
-                            - (orig.Servico.Valores.ValorCofinsSpecified ? (decimal)0.00 : orig.Servico.Valores.ValorCofins)
-                            - (orig.Servico.Valores.ValorInssSpecified ? (decimal)0.00 : orig.Servico.Valores.ValorInss)
-                            - (orig.Servico.Valores.ValorIrSpecified ? (decimal)0.00 : orig.Servico.Valores.ValorIr)
-                            - (orig.Servico.Valores.ValorCsllSpecified ? (decimal)0.00 : orig.Servico.Valores.ValorCsll));
+                            - (orig.Servico.Valores.ValorPisSpecified ? orig.Servico.Valores.ValorPis : (decimal)0.00)
+                            - (orig.Servico.Valores.ValorCofinsSpecified ? orig.Servico.Valores.ValorCofins : (decimal)0.00)
+                            - (orig.Servico.Valores.ValorInssSpecified ? orig.Servico.Valores.ValorInss : (decimal)0.00)
+                            - (orig.Servico.Valores.ValorIrSpecified ? orig.Servico.Valores.ValorIr : (decimal)0.00)
+                            - (orig.Servico.Valores.ValorCsllSpecified ? orig.Servico.Valores.ValorCsll : (decimal)0.00));
             }
 
             nfseDest.ValorCreditoSpecified = false;
@@ -1925,7 +1931,7 @@ namespace plugins
             {
                 infdecla.Prestador = new nfsetipos.tcIdentificacaoPrestador();
                 infdecla.Prestador.CpfCnpj = new nfsetipos.tcCpfCnpj();
-                infdecla.Prestador.CpfCnpj.ItemElementName = nfsetipos.ItemChoiceType.Cpf;
+                infdecla.Prestador.CpfCnpj.ItemElementName = nfseOrig.PrestadorServico.IdentificacaoPrestador.CpfCnpj.ItemElementName == ItemChoiceType.Cpf ? nfsetipos.ItemChoiceType.Cpf : nfsetipos.ItemChoiceType.Cnpj;
                 infdecla.Prestador.CpfCnpj.Item = nfseOrig.PrestadorServico.IdentificacaoPrestador.CpfCnpj.Item;
                 infdecla.Prestador.InscricaoMunicipal = nfseOrig.PrestadorServico.IdentificacaoPrestador.InscricaoMunicipal;
             }

@@ -29,6 +29,8 @@ public class LoteTests : Ambiente
         Assert.NotEmpty(nota.Element(N + "CodigoVerificacao").Value);
         Assert.Equal("1", Valor(nota.Element(N + "DeclaracaoPrestacaoServico"), "Numero"));
         Assert.Equal("12345678909", Valor(nota.Descendants(N + "Tomador").Single(), "Cpf"));
+        Assert.Equal("993.50", Valor(nota, "ValorLiquidoNfse"));
+        Assert.Equal(Cnpj, Valor(nota.Descendants(N + "Prestador").Single(), "Cnpj"));
     }
 
     [Fact]
