@@ -104,16 +104,13 @@ namespace prefeitura
 
         string Processa(string operacao, string dados)
         {
-            XmlDocument assinado = new XmlDocument();
-            assinado.PreserveWhitespace = true;
-            assinado.LoadXml(dados);
             XElement envio = XElement.Parse(dados);
             switch (operacao)
             {
                 case "RecepcionarLoteRps":
-                    return RecepcionaLote(assinado, envio, false);
+                    return RecepcionaLote(dados, envio, false);
                 case "RecepcionarLoteRpsSincrono":
-                    return RecepcionaLote(assinado, envio, true);
+                    return RecepcionaLote(dados, envio, true);
                 case "ConsultarLoteRps":
                     return ConsultaLote(envio);
                 case "ConsultarNfsePorRps":
@@ -121,7 +118,7 @@ namespace prefeitura
                 case "ConsultarNfsePorFaixa":
                     return ConsultaNfseFaixa(envio);
                 case "CancelarNfse":
-                    return Cancela(assinado, envio);
+                    return Cancela(dados, envio);
             }
             throw new InvalidOperationException("Operação desconhecida: " + operacao);
         }
@@ -130,10 +127,10 @@ namespace prefeitura
         /// Issues one NFS-e per RPS. The asynchronous answer gives the batch a protocol; the
         /// synchronous one answers the notes themselves, with no protocol.
         /// </summary>
-        string RecepcionaLote(XmlDocument assinado, XElement envio, bool sincrono)
+        string RecepcionaLote(string dados, XElement envio, bool sincrono)
         {
             string raiz = sincrono ? "EnviarLoteRpsSincronoResposta" : "EnviarLoteRpsResposta";
-            if (!AssinaturasConferem(assinado))
+            if (!AssinaturasConferem(dados))
                 return Documento(raiz, Mensagem("E1", "Assinatura digital inválida.", "Assine o lote e cada RPS com o certificado do prestador."));
             XElement lote = envio.Element(Nfse + "LoteRps");
             string prestador = lote.Element(Nfse + "CpfCnpj").Value;
@@ -196,10 +193,10 @@ namespace prefeitura
             return Documento("ConsultarNfseFaixaResposta", ListaNfse(achadas));
         }
 
-        string Cancela(XmlDocument assinado, XElement envio)
+        string Cancela(string dados, XElement envio)
         {
             string raiz = "CancelarNfseResposta";
-            if (!AssinaturasConferem(assinado))
+            if (!AssinaturasConferem(dados))
                 return Documento(raiz, Mensagem("E1", "Assinatura digital inválida.", "Assine o pedido com o certificado do prestador."));
             XElement pedido = envio.Element(Nfse + "Pedido");
             XElement identificacao = pedido.Element(Nfse + "InfPedidoCancelamento").Element(Nfse + "IdentificacaoNfse");
@@ -218,8 +215,11 @@ namespace prefeitura
         /// <summary>
         /// Every Signature in the message must verify against the certificate in its KeyInfo.
         /// </summary>
-        static bool AssinaturasConferem(XmlDocument assinado)
+        static bool AssinaturasConferem(string dados)
         {
+            XmlDocument assinado = new XmlDocument();
+            assinado.PreserveWhitespace = true;
+            assinado.LoadXml(dados);
             foreach (XmlElement assinatura in assinado.GetElementsByTagName("Signature", SignedXml.XmlDsigNamespaceUrl))
             {
                 SignedXml conferencia = new SignedXml(assinado);
