@@ -102,13 +102,18 @@ public abstract class Ambiente : IDisposable
         return XElement.Parse(resposta);
     }
 
-    protected XElement Cancela(string numeroNfse)
+    /// <summary>
+    /// The request to cancel the provider's note numeroNfse, with code 2.
+    /// </summary>
+    protected static nfsetipos.CancelarNfseEnvio PedidoCancelamento(string numeroNfse)
     {
         nfsetipos.tcIdentificacaoNfse nfse = new nfsetipos.tcIdentificacaoNfse { Numero = numeroNfse, CpfCnpj = Prestador().CpfCnpj, InscricaoMunicipal = "123456", CodigoMunicipio = 3106200 };
-        nfsetipos.BeltaroCancelarNfseEnvio envio = new nfsetipos.BeltaroCancelarNfseEnvio
-        {
-            CancelarNfseEnvio = new nfsetipos.CancelarNfseEnvio { Pedido = new nfsetipos.tcPedidoCancelamento { InfPedidoCancelamento = new nfsetipos.tcInfPedidoCancelamento { Id = "Cancelamento" + numeroNfse, IdentificacaoNfse = nfse, CodigoCancelamento = 2 } } }
-        };
+        return new nfsetipos.CancelarNfseEnvio { Pedido = new nfsetipos.tcPedidoCancelamento { InfPedidoCancelamento = new nfsetipos.tcInfPedidoCancelamento { Id = "Cancelamento" + numeroNfse, IdentificacaoNfse = nfse, CodigoCancelamento = 2 } } };
+    }
+
+    protected XElement Cancela(string numeroNfse)
+    {
+        nfsetipos.BeltaroCancelarNfseEnvio envio = new nfsetipos.BeltaroCancelarNfseEnvio { CancelarNfseEnvio = PedidoCancelamento(numeroNfse) };
         string resposta = "";
         Plugin.BeltaroCancelarNfse(envio, Url, Certificado, ref resposta);
         return XElement.Parse(resposta);

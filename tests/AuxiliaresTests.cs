@@ -47,8 +47,7 @@ public class AuxiliaresTests : Ambiente
     public void ConverteCancelarNfseResposta_leva_a_confirmacao_ou_as_mensagens()
     {
         Envia(Lote("1"));
-        var pedido = new nfsetipos.CancelarNfseEnvio { Pedido = new nfsetipos.tcPedidoCancelamento { InfPedidoCancelamento = new nfsetipos.tcInfPedidoCancelamento { Id = "C1", CodigoCancelamento = 2,
-            IdentificacaoNfse = new nfsetipos.tcIdentificacaoNfse { Numero = "1", CpfCnpj = Prestador().CpfCnpj, InscricaoMunicipal = "123456", CodigoMunicipio = 3106200 } } } };
+        var pedido = PedidoCancelamento("1");
 
         var confirmacao = (nfsetipos.RetCancelamento)plugin.ConverteCancelarNfseResposta(Chama<nfse_webiss2.CancelarNfseResposta>((s, c, d) => s.CancelarNfse(c, d), plugin.ConverteCancelarNfseEnvio(pedido))).Item;
         var erro = (nfsetipos.ListaMensagemRetorno)plugin.ConverteCancelarNfseResposta(Chama<nfse_webiss2.CancelarNfseResposta>((s, c, d) => s.CancelarNfse(c, d), plugin.ConverteCancelarNfseEnvio(pedido))).Item;

@@ -135,18 +135,17 @@ namespace prefeitura
             XElement lote = envio.Element(Nfse + "LoteRps");
             string prestador = lote.Element(Nfse + "CpfCnpj").Value;
             List<XElement> declaracoes = lote.Element(Nfse + "ListaRps").Elements(Nfse + "Rps").Select(r => r.Element(Nfse + "InfDeclaracaoPrestacaoServico")).ToList();
-            foreach (XElement declaracao in declaracoes)
-            {
-                string rps = IdentificacaoRps(declaracao.Element(Nfse + "Rps").Element(Nfse + "IdentificacaoRps"));
-                if (notas.Any(n => n.Prestador == prestador && n.Rps == rps))
-                    return Documento(raiz, Mensagem("E10", "RPS " + rps + " já informado.", "Envie cada RPS uma só vez."));
-            }
+            List<string> identificacoes = declaracoes.Select(d => IdentificacaoRps(d.Element(Nfse + "Rps").Element(Nfse + "IdentificacaoRps"))).ToList();
+            string repetido = identificacoes.FirstOrDefault(rps => notas.Any(n => n.Prestador == prestador && n.Rps == rps));
+            if (repetido != null)
+                return Documento(raiz, Mensagem("E10", "RPS " + repetido + " já informado.", "Envie cada RPS uma só vez."));
             List<Nota> emitidas = new List<Nota>();
-            foreach (XElement declaracao in declaracoes)
+            for (int i = 0; i < declaracoes.Count; i++)
             {
+                XElement declaracao = declaracoes[i];
                 Nota nota = new Nota();
                 nota.Prestador = prestador;
-                nota.Rps = IdentificacaoRps(declaracao.Element(Nfse + "Rps").Element(Nfse + "IdentificacaoRps"));
+                nota.Rps = identificacoes[i];
                 nota.Numero = notas.Count(n => n.Prestador == prestador) + 1;
                 nota.CodigoVerificacao = Guid.NewGuid().ToString("N").Substring(0, 9).ToUpper();
                 nota.DataEmissao = DateTime.Now;
