@@ -164,7 +164,7 @@ namespace plugins
                         // by default, so indentation does not shift the positions. A
                         // MensagemRetorno without Correcao gives a null Item(2) and ends in the
                         // catch.
-                        strRespostaXML = strRespostaXML + "<MensagemRetorno><Codigo>" + no.ChildNodes.Item(0).InnerText + "</Codigo><Mensagem>" + no.ChildNodes.Item(1).InnerText + "</Mensagem><Correcao>" + no.ChildNodes.Item(2).InnerText + "</Correcao></MensagemRetorno>";
+                        strRespostaXML = strRespostaXML + "<MensagemRetorno><Codigo>" + System.Security.SecurityElement.Escape(no.ChildNodes.Item(0).InnerText) + "</Codigo><Mensagem>" + System.Security.SecurityElement.Escape(no.ChildNodes.Item(1).InnerText) + "</Mensagem><Correcao>" + System.Security.SecurityElement.Escape(no.ChildNodes.Item(2).InnerText) + "</Correcao></MensagemRetorno>";
                     }
                     resposta = "<?xml version=\"1.0\" encoding=\"UTF-8\"?><EnviarLoteRpsResposta xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><ListaMensagemRetorno>" + strRespostaXML + "</ListaMensagemRetorno></EnviarLoteRpsResposta>";
                 }
@@ -343,8 +343,8 @@ namespace plugins
                             strRespostaXML = "";
                             foreach (XmlNode no in nListerro)
                             {
-                                strRespostaXML = strRespostaXML + "<MensagemRetorno><Codigo>" + no.ChildNodes.Item(0).InnerText + "</Codigo><Mensagem>"
-                                + no.ChildNodes.Item(1).InnerText + "</Mensagem><Correcao>" + no.ChildNodes.Item(2).InnerText
+                                strRespostaXML = strRespostaXML + "<MensagemRetorno><Codigo>" + System.Security.SecurityElement.Escape(no.ChildNodes.Item(0).InnerText) + "</Codigo><Mensagem>"
+                                + System.Security.SecurityElement.Escape(no.ChildNodes.Item(1).InnerText) + "</Mensagem><Correcao>" + System.Security.SecurityElement.Escape(no.ChildNodes.Item(2).InnerText)
                                 + "</Correcao></MensagemRetorno>";
                             }
                         }
@@ -405,7 +405,7 @@ namespace plugins
                         XmlNodeList nListmensagem = doc.GetElementsByTagName("Mensagem", "*");
                         foreach (XmlNode no in nListerro)
                         {
-                            strRespostaXML = strRespostaXML + "<MensagemRetorno><Codigo>" + no.ChildNodes.Item(0).InnerText + "</Codigo><Mensagem>" + no.ChildNodes.Item(1).InnerText + "</Mensagem><Correcao>" + no.ChildNodes.Item(2).InnerText + "</Correcao></MensagemRetorno>";
+                            strRespostaXML = strRespostaXML + "<MensagemRetorno><Codigo>" + System.Security.SecurityElement.Escape(no.ChildNodes.Item(0).InnerText) + "</Codigo><Mensagem>" + System.Security.SecurityElement.Escape(no.ChildNodes.Item(1).InnerText) + "</Mensagem><Correcao>" + System.Security.SecurityElement.Escape(no.ChildNodes.Item(2).InnerText) + "</Correcao></MensagemRetorno>";
                         }
                         resposta = "<?xml version=\"1.0\" encoding=\"UTF-8\"?><EnviarLoteRpsResposta xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><ListaMensagemRetorno>" + strRespostaXML + "</ListaMensagemRetorno></EnviarLoteRpsResposta>";
                     }
@@ -492,8 +492,8 @@ namespace plugins
                         strRespostaXML = "";
                         foreach (XmlNode no in nListerro)
                         {
-                            strRespostaXML = strRespostaXML + "<MensagemRetorno><Codigo>" + no.ChildNodes.Item(0).InnerText + "</Codigo><Mensagem>"
-                            + no.ChildNodes.Item(1).InnerText + "</Mensagem><Correcao>" + no.ChildNodes.Item(2).InnerText
+                            strRespostaXML = strRespostaXML + "<MensagemRetorno><Codigo>" + System.Security.SecurityElement.Escape(no.ChildNodes.Item(0).InnerText) + "</Codigo><Mensagem>"
+                            + System.Security.SecurityElement.Escape(no.ChildNodes.Item(1).InnerText) + "</Mensagem><Correcao>" + System.Security.SecurityElement.Escape(no.ChildNodes.Item(2).InnerText)
                             + "</Correcao></MensagemRetorno>";
                         }
                         resposta = "<ConsultarLoteRpsResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><Situacao>3</Situacao><ListaMensagemRetorno>" + strRespostaXML + "</ListaMensagemRetorno></ConsultarLoteRpsResposta>";
@@ -626,8 +626,8 @@ namespace plugins
                         strRespostaXML = "";
                         foreach (XmlNode no in nListerro)
                         {
-                            strRespostaXML = strRespostaXML + "<MensagemRetorno><Codigo>" + no.ChildNodes.Item(0).InnerText + "</Codigo><Mensagem>"
-                            + no.ChildNodes.Item(1).InnerText + "</Mensagem><Correcao>" + no.ChildNodes.Item(2).InnerText
+                            strRespostaXML = strRespostaXML + "<MensagemRetorno><Codigo>" + System.Security.SecurityElement.Escape(no.ChildNodes.Item(0).InnerText) + "</Codigo><Mensagem>"
+                            + System.Security.SecurityElement.Escape(no.ChildNodes.Item(1).InnerText) + "</Mensagem><Correcao>" + System.Security.SecurityElement.Escape(no.ChildNodes.Item(2).InnerText)
                             + "</Correcao></MensagemRetorno>";
 
                         }
@@ -697,9 +697,9 @@ namespace plugins
                         {
                             // Missing children become empty strings here instead of throwing, so a
                             // message without Correcao is still reported.
-                            string codigo = no.ChildNodes.Item(0) != null ? no.ChildNodes.Item(0).InnerText : "";
-                            string mensagem = no.ChildNodes.Item(1) != null ? no.ChildNodes.Item(1).InnerText : "";
-                            string correcao = no.ChildNodes.Item(2) != null ? no.ChildNodes.Item(2).InnerText : "";
+                            string codigo = no.ChildNodes.Item(0) != null ? System.Security.SecurityElement.Escape(no.ChildNodes.Item(0).InnerText) : "";
+                            string mensagem = no.ChildNodes.Item(1) != null ? System.Security.SecurityElement.Escape(no.ChildNodes.Item(1).InnerText) : "";
+                            string correcao = no.ChildNodes.Item(2) != null ? System.Security.SecurityElement.Escape(no.ChildNodes.Item(2).InnerText) : "";
                             strRespostaXML = strRespostaXML + "<MensagemRetorno><Codigo>" + codigo + "</Codigo><Mensagem>"
                             + mensagem + "</Mensagem><Correcao>" + correcao
                             + "</Correcao></MensagemRetorno>";
@@ -773,8 +773,8 @@ namespace plugins
                         strRespostaXML = "";
                         foreach (XmlNode no in nListerro)
                         {
-                            strRespostaXML = strRespostaXML + "<MensagemRetorno><Codigo>" + no.ChildNodes.Item(0).InnerText + "</Codigo><Mensagem>"
-                            + no.ChildNodes.Item(1).InnerText + "</Mensagem><Correcao>" + no.ChildNodes.Item(2).InnerText
+                            strRespostaXML = strRespostaXML + "<MensagemRetorno><Codigo>" + System.Security.SecurityElement.Escape(no.ChildNodes.Item(0).InnerText) + "</Codigo><Mensagem>"
+                            + System.Security.SecurityElement.Escape(no.ChildNodes.Item(1).InnerText) + "</Mensagem><Correcao>" + System.Security.SecurityElement.Escape(no.ChildNodes.Item(2).InnerText)
                             + "</Correcao></MensagemRetorno>";
 
                         }
@@ -2140,9 +2140,9 @@ namespace plugins
                     string strRespostaXML = "";
                     foreach (XmlNode no in nListerro)
                     {
-                        string codigo = no.ChildNodes.Item(0) != null ? no.ChildNodes.Item(0).InnerText : "";
-                        string mensagem = no.ChildNodes.Item(1) != null ? no.ChildNodes.Item(1).InnerText : "";
-                        string correcao = no.ChildNodes.Item(2) != null ? no.ChildNodes.Item(2).InnerText : "";
+                        string codigo = no.ChildNodes.Item(0) != null ? System.Security.SecurityElement.Escape(no.ChildNodes.Item(0).InnerText) : "";
+                        string mensagem = no.ChildNodes.Item(1) != null ? System.Security.SecurityElement.Escape(no.ChildNodes.Item(1).InnerText) : "";
+                        string correcao = no.ChildNodes.Item(2) != null ? System.Security.SecurityElement.Escape(no.ChildNodes.Item(2).InnerText) : "";
                         strRespostaXML = strRespostaXML + "<MensagemRetorno><Codigo>" + codigo + "</Codigo><Mensagem>" + mensagem + "</Mensagem><Correcao>" + correcao + "</Correcao></MensagemRetorno>";
 
                     }
@@ -2163,8 +2163,8 @@ namespace plugins
             string NumNFSe = envio.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.Numero;
             string cnpj = envio.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj.Item;
             // DataHora is the local clock at conversion time, not the service's timestamp. The XML
-            // below always reports CodigoCancelamento 2 and always wraps the document in a Cnpj
-            // element, whatever the request carried.
+            // below always reports CodigoCancelamento 2, whatever the request carried, and wraps
+            // the document in the Cnpj or Cpf element the request named.
             string dataHora = DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss");
 
             string numeroNFSE = "";
@@ -2172,7 +2172,7 @@ namespace plugins
             numeroNFSE = VerificaNumeroNfseParam(cnpj, NumNFSe);
 
             string strXml = "<RetCancelamento><NfseCancelamento versao=\"2.01\"><Confirmacao><Pedido><InfPedidoCancelamento><IdentificacaoNfse><Numero>" + numeroNFSE
-                        + "</Numero><CpfCnpj><Cnpj>" + cnpj + "</Cnpj></CpfCnpj><InscricaoMunicipal>"
+                        + "</Numero><CpfCnpj><" + envio.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj.ItemElementName + ">" + cnpj + "</" + envio.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj.ItemElementName + "></CpfCnpj><InscricaoMunicipal>"
                         + envio.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.InscricaoMunicipal + "</InscricaoMunicipal><CodigoMunicipio>"
                         + envio.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CodigoMunicipio.ToString()
                         + "</CodigoMunicipio></IdentificacaoNfse><CodigoCancelamento>2</CodigoCancelamento></InfPedidoCancelamento></Pedido><DataHora>" + dataHora
