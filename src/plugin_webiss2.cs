@@ -2162,6 +2162,7 @@ namespace plugins
         {
             string NumNFSe = envio.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.Numero;
             string cnpj = envio.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj.Item;
+            string tipoDocumento = envio.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj.ItemElementName.ToString();
             // DataHora is the local clock at conversion time, not the service's timestamp. The XML
             // below always reports CodigoCancelamento 2, whatever the request carried, and wraps
             // the document in the Cnpj or Cpf element the request named.
@@ -2172,7 +2173,7 @@ namespace plugins
             numeroNFSE = VerificaNumeroNfseParam(cnpj, NumNFSe);
 
             string strXml = "<RetCancelamento><NfseCancelamento versao=\"2.01\"><Confirmacao><Pedido><InfPedidoCancelamento><IdentificacaoNfse><Numero>" + numeroNFSE
-                        + "</Numero><CpfCnpj><" + envio.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj.ItemElementName + ">" + cnpj + "</" + envio.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj.ItemElementName + "></CpfCnpj><InscricaoMunicipal>"
+                        + "</Numero><CpfCnpj><" + tipoDocumento + ">" + cnpj + "</" + tipoDocumento + "></CpfCnpj><InscricaoMunicipal>"
                         + envio.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.InscricaoMunicipal + "</InscricaoMunicipal><CodigoMunicipio>"
                         + envio.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CodigoMunicipio.ToString()
                         + "</CodigoMunicipio></IdentificacaoNfse><CodigoCancelamento>2</CodigoCancelamento></InfPedidoCancelamento></Pedido><DataHora>" + dataHora
