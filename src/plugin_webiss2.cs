@@ -1408,7 +1408,7 @@ namespace plugins
                 dest.Item= new nfsetipos.EnviarLoteRpsSincronoResposta();
                 EnviarLoteRpsSincronoRespostaListaNfse respSincrona = (EnviarLoteRpsSincronoRespostaListaNfse)orig.Item;
 
-                tcInfNfse destino = respSincrona.CompNfse[0].Nfse.InfNfse;
+                tcInfNfse origem = respSincrona.CompNfse[0].Nfse.InfNfse;
 
                 nfsetipos.tcCompNfse[] compNfse = new nfsetipos.tcCompNfse[1];
                 compNfse[0] = new nfsetipos.tcCompNfse();
@@ -1416,9 +1416,9 @@ namespace plugins
                 compNfse[0].Nfse.versao = "2.00";
                 compNfse[0].Nfse.InfNfse = new nfsetipos.tcInfNfse();
 
-                nfsetipos.tcInfNfse origem = compNfse[0].Nfse.InfNfse;
+                nfsetipos.tcInfNfse destino = compNfse[0].Nfse.InfNfse;
 
-                ConverteNfse(destino, origem);
+                ConverteNfse(origem, destino);
 
                 ((nfsetipos.ConsultarLoteRpsRespostaListaNfse)dest.Item).CompNfse = compNfse;
             }
@@ -1493,16 +1493,16 @@ namespace plugins
                 nfsetipos.tcCompNfse[] compNfse = new nfsetipos.tcCompNfse[1];
                 compNfse[0] = new nfsetipos.tcCompNfse();
 
-                nfse_webiss2.ConsultarLoteRpsRespostaListaNfse origem = (nfse_webiss2.ConsultarLoteRpsRespostaListaNfse)orig.Item;
+                nfse_webiss2.ConsultarLoteRpsRespostaListaNfse listaNfse = (nfse_webiss2.ConsultarLoteRpsRespostaListaNfse)orig.Item;
 
                 compNfse[0].Nfse = new nfsetipos.tcNfse();
                 compNfse[0].Nfse.versao = "2.00";
                 compNfse[0].Nfse.InfNfse = new nfsetipos.tcInfNfse();
 
-                nfse_webiss2.tcInfNfse origem2 = origem.CompNfse[0].Nfse.InfNfse;
+                nfse_webiss2.tcInfNfse origem = listaNfse.CompNfse[0].Nfse.InfNfse;
                 nfsetipos.tcInfNfse destino = compNfse[0].Nfse.InfNfse;
 
-                ConverteNfse(origem2, destino);
+                ConverteNfse(origem, destino);
 
                 ((nfsetipos.ConsultarLoteRpsRespostaListaNfse)dest.Item).CompNfse = compNfse;
             }
@@ -1543,10 +1543,10 @@ namespace plugins
                 compNfse.Nfse = new nfsetipos.tcNfse();
                 compNfse.Nfse.InfNfse = new nfsetipos.tcInfNfse();
 
-                nfse_webiss2.tcInfNfse origem2 = ((nfse_webiss2.tcCompNfse)orig.Item).Nfse.InfNfse;
+                nfse_webiss2.tcInfNfse origem = ((nfse_webiss2.tcCompNfse)orig.Item).Nfse.InfNfse;
                 nfsetipos.tcInfNfse destino = compNfse.Nfse.InfNfse;
 
-                ConverteNfse(origem2, destino);
+                ConverteNfse(origem, destino);
 
                 dest.Item = compNfse;
             }
@@ -1587,15 +1587,15 @@ namespace plugins
 
                 nfsetipos.tcCompNfse[] compNfse = new nfsetipos.tcCompNfse[1];
                 compNfse[0] = new nfsetipos.tcCompNfse();
-                nfse_webiss2.ConsultarNfseFaixaRespostaListaNfse origem = (nfse_webiss2.ConsultarNfseFaixaRespostaListaNfse)orig.Item;
+                nfse_webiss2.ConsultarNfseFaixaRespostaListaNfse listaNfse = (nfse_webiss2.ConsultarNfseFaixaRespostaListaNfse)orig.Item;
                 compNfse[0].Nfse = new nfsetipos.tcNfse();
                 compNfse[0].Nfse.versao = "2.00";
                 compNfse[0].Nfse.InfNfse = new nfsetipos.tcInfNfse();
 
-                nfse_webiss2.tcInfNfse origem2 = origem.CompNfse[0].Nfse.InfNfse;
+                nfse_webiss2.tcInfNfse origem = listaNfse.CompNfse[0].Nfse.InfNfse;
                 nfsetipos.tcInfNfse destino = compNfse[0].Nfse.InfNfse;
 
-                ConverteNfse(origem2, destino);
+                ConverteNfse(origem, destino);
 
                 ((nfsetipos.ConsultarNfseFaixaRespostaListaNfse)dest.Item).CompNfse = compNfse;
             }
