@@ -932,20 +932,19 @@ namespace plugins
                 dest.LoteRps.ListaRps[i].InfDeclaracaoPrestacaoServico.Prestador = new tcIdentificacaoPrestador();
 
                 tcInfRps destinoRps = dest.LoteRps.ListaRps[i].InfDeclaracaoPrestacaoServico.Rps;
-                tcInfDeclaracaoPrestacaoServico destinoRps2 = dest.LoteRps.ListaRps[i].InfDeclaracaoPrestacaoServico;
                 tcInfDeclaracaoPrestacaoServico destinoDecl = dest.LoteRps.ListaRps[i].InfDeclaracaoPrestacaoServico;
                 tcDadosServico destinoServico = dest.LoteRps.ListaRps[i].InfDeclaracaoPrestacaoServico.Servico;
                 tcIdentificacaoPrestador destinoPrestador = dest.LoteRps.ListaRps[i].InfDeclaracaoPrestacaoServico.Prestador;
 
                 nfsetipos.tcInfRps origemRps = orig.LoteRps.ListaRps[i].InfDeclaracaoPrestacaoServico.Rps;
-                nfsetipos.tcInfDeclaracaoPrestacaoServico origemRps2 = orig.LoteRps.ListaRps[i].InfDeclaracaoPrestacaoServico;
-                destinoRps2.Competencia = origemRps2.Competencia;
+                nfsetipos.tcInfDeclaracaoPrestacaoServico origemDecl = orig.LoteRps.ListaRps[i].InfDeclaracaoPrestacaoServico;
+                destinoDecl.Competencia = origemDecl.Competencia;
                 // Ids are the references the signer follows through the Id attribute, so they must
                 // be unique in the document. InfDec is built from the RPS Numero alone, which
                 // means two RPS in one batch with the same number but different series would get
                 // the same Id.
-                destinoRps2.Id = "InfDec" + origemRps.IdentificacaoRps.Numero;
-                nfsetipos.tcDadosServico origemServico = origemRps2.Servico;
+                destinoDecl.Id = "InfDec" + origemRps.IdentificacaoRps.Numero;
+                nfsetipos.tcDadosServico origemServico = origemDecl.Servico;
 
                 destinoRps.Id = "Rps" + origemRps.Id;
 
@@ -966,10 +965,10 @@ namespace plugins
                     destinoServico.MunicipioIncidencia = origemServico.CodigoMunicipio;
                 }
 
-                if (origemRps2.RegimeEspecialTributacaoSpecified) // se opção RegimeEspecialTributacao for reportada na nota, continue
+                if (origemDecl.RegimeEspecialTributacaoSpecified) // se opção RegimeEspecialTributacao for reportada na nota, continue
                 {
-                    destinoDecl.RegimeEspecialTributacaoSpecified = origemRps2.RegimeEspecialTributacaoSpecified;
-                    destinoDecl.RegimeEspecialTributacao = origemRps2.RegimeEspecialTributacao;
+                    destinoDecl.RegimeEspecialTributacaoSpecified = origemDecl.RegimeEspecialTributacaoSpecified;
+                    destinoDecl.RegimeEspecialTributacao = origemDecl.RegimeEspecialTributacao;
                 }
                 // A configured regimeEspecialTributacao that parses as an sbyte replaces the value
                 // from the note. A non-numeric or out-of-range setting is ignored, and the note's
@@ -985,8 +984,8 @@ namespace plugins
                     }
                 }
 
-                destinoRps2.OptanteSimplesNacional = origemRps2.OptanteSimplesNacional;
-                destinoRps2.IncentivoFiscal = origemRps2.IncentivoFiscal;
+                destinoDecl.OptanteSimplesNacional = origemDecl.OptanteSimplesNacional;
+                destinoDecl.IncentivoFiscal = origemDecl.IncentivoFiscal;
 
                 destinoRps.Status = origemRps.Status;
 
@@ -1072,7 +1071,7 @@ namespace plugins
                 // with naoEnviaAliquotaSN set to sim, both ValorIss and Aliquota are left out
                 // regardless of the steps above. The configuration value is compared as "sim" in
                 // any letter case.
-                if (naoEnviaAliquotaSN.Equals("sim", StringComparison.OrdinalIgnoreCase) && origemRps2.OptanteSimplesNacional == 2)
+                if (naoEnviaAliquotaSN.Equals("sim", StringComparison.OrdinalIgnoreCase) && origemDecl.OptanteSimplesNacional == 2)
                 {
                     destinoValores.ValorIss = (decimal)0;
                     destinoValores.ValorIssSpecified = false;
@@ -1095,14 +1094,14 @@ namespace plugins
                 destinoPrestador.CpfCnpj = new tcCpfCnpj();
                 destinoPrestador.CpfCnpj.ItemElementName = orig.LoteRps.CpfCnpj.ItemElementName == nfsetipos.ItemChoiceType.Cpf ? ItemChoiceType.Cpf : ItemChoiceType.Cnpj;
                 destinoPrestador.CpfCnpj.Item = orig.LoteRps.CpfCnpj.Item;
-                destinoPrestador.InscricaoMunicipal = origemRps2.Prestador.InscricaoMunicipal;
+                destinoPrestador.InscricaoMunicipal = origemDecl.Prestador.InscricaoMunicipal;
 
-                if (origemRps2.Tomador != null)
+                if (origemDecl.Tomador != null)
                 {
                     dest.LoteRps.ListaRps[i].InfDeclaracaoPrestacaoServico.Tomador = new tcDadosTomador();
 
                     tcDadosTomador destinoTomador = dest.LoteRps.ListaRps[i].InfDeclaracaoPrestacaoServico.Tomador;
-                    nfsetipos.tcDadosTomador origemTomador = origemRps2.Tomador;
+                    nfsetipos.tcDadosTomador origemTomador = origemDecl.Tomador;
 
                     if (origemTomador.IdentificacaoTomador != null)
                     {
@@ -1174,16 +1173,15 @@ namespace plugins
                 dest.LoteRps.ListaRps[i].InfDeclaracaoPrestacaoServico.Prestador = new tcIdentificacaoPrestador();
 
                 tcInfRps destinoRps = dest.LoteRps.ListaRps[i].InfDeclaracaoPrestacaoServico.Rps;
-                tcInfDeclaracaoPrestacaoServico destinoRps2 = dest.LoteRps.ListaRps[i].InfDeclaracaoPrestacaoServico;
                 tcInfDeclaracaoPrestacaoServico destinoDecl = dest.LoteRps.ListaRps[i].InfDeclaracaoPrestacaoServico;
                 tcDadosServico destinoServico = dest.LoteRps.ListaRps[i].InfDeclaracaoPrestacaoServico.Servico;
                 tcIdentificacaoPrestador destinoPrestador = dest.LoteRps.ListaRps[i].InfDeclaracaoPrestacaoServico.Prestador;
 
                 nfsetipos.tcInfRps origemRps = orig.LoteRps.ListaRps[i].InfDeclaracaoPrestacaoServico.Rps;
-                nfsetipos.tcInfDeclaracaoPrestacaoServico origemRps2 = orig.LoteRps.ListaRps[i].InfDeclaracaoPrestacaoServico;
-                destinoRps2.Competencia = origemRps2.Competencia;
-                destinoRps2.Id = "InfDec" + origemRps.IdentificacaoRps.Numero;
-                nfsetipos.tcDadosServico origemServico = origemRps2.Servico;
+                nfsetipos.tcInfDeclaracaoPrestacaoServico origemDecl = orig.LoteRps.ListaRps[i].InfDeclaracaoPrestacaoServico;
+                destinoDecl.Competencia = origemDecl.Competencia;
+                destinoDecl.Id = "InfDec" + origemRps.IdentificacaoRps.Numero;
+                nfsetipos.tcDadosServico origemServico = origemDecl.Servico;
 
                 destinoRps.Id = "Rps" + origemRps.Id;
 
@@ -1202,10 +1200,10 @@ namespace plugins
                     destinoServico.MunicipioIncidencia = origemServico.CodigoMunicipio;
                 }
 
-                if (origemRps2.RegimeEspecialTributacaoSpecified) // se opção RegimeEspecialTributacao for reportada na nota, continue
+                if (origemDecl.RegimeEspecialTributacaoSpecified) // se opção RegimeEspecialTributacao for reportada na nota, continue
                 {
-                    destinoDecl.RegimeEspecialTributacaoSpecified = origemRps2.RegimeEspecialTributacaoSpecified;
-                    destinoDecl.RegimeEspecialTributacao = origemRps2.RegimeEspecialTributacao;
+                    destinoDecl.RegimeEspecialTributacaoSpecified = origemDecl.RegimeEspecialTributacaoSpecified;
+                    destinoDecl.RegimeEspecialTributacao = origemDecl.RegimeEspecialTributacao;
                 }
                 if (!string.IsNullOrEmpty(regimeEspecialTributacaoOriginal)) // se opção RegimeEspecialTributacao for cadastrado no string de parâmetro, enviar valor no string
                 {
@@ -1218,8 +1216,8 @@ namespace plugins
                     }
                 }
 
-                destinoRps2.OptanteSimplesNacional = origemRps2.OptanteSimplesNacional;
-                destinoRps2.IncentivoFiscal = origemRps2.IncentivoFiscal;
+                destinoDecl.OptanteSimplesNacional = origemDecl.OptanteSimplesNacional;
+                destinoDecl.IncentivoFiscal = origemDecl.IncentivoFiscal;
 
                 destinoRps.Status = origemRps.Status;
 
@@ -1290,7 +1288,7 @@ namespace plugins
 
                 //Prefeitura reclama caso envie alíquota para prestador em SN
                 string naoEnviaAliquotaSN = Funcoes.FunGenericas.BuscaComplementosConfigurador(envio.ComplementoLote.DadosPrestador.IdentificacaoPrestador.CpfCnpj.Item, "naoEnviaAliquotaSN");
-                if (naoEnviaAliquotaSN.Equals("sim", StringComparison.OrdinalIgnoreCase) && origemRps2.OptanteSimplesNacional == 2)
+                if (naoEnviaAliquotaSN.Equals("sim", StringComparison.OrdinalIgnoreCase) && origemDecl.OptanteSimplesNacional == 2)
                 {
                     destinoValores.ValorIss = (decimal)0;
                     destinoValores.ValorIssSpecified = false;
@@ -1313,14 +1311,14 @@ namespace plugins
                 destinoPrestador.CpfCnpj = new tcCpfCnpj();
                 destinoPrestador.CpfCnpj.ItemElementName = orig.LoteRps.CpfCnpj.ItemElementName == nfsetipos.ItemChoiceType.Cpf ? ItemChoiceType.Cpf : ItemChoiceType.Cnpj;
                 destinoPrestador.CpfCnpj.Item = orig.LoteRps.CpfCnpj.Item;
-                destinoPrestador.InscricaoMunicipal = origemRps2.Prestador.InscricaoMunicipal;
+                destinoPrestador.InscricaoMunicipal = origemDecl.Prestador.InscricaoMunicipal;
 
-                if (origemRps2.Tomador != null)
+                if (origemDecl.Tomador != null)
                 {
                     dest.LoteRps.ListaRps[i].InfDeclaracaoPrestacaoServico.Tomador = new tcDadosTomador();
 
                     tcDadosTomador destinoTomador = dest.LoteRps.ListaRps[i].InfDeclaracaoPrestacaoServico.Tomador;
-                    nfsetipos.tcDadosTomador origemTomador = origemRps2.Tomador;
+                    nfsetipos.tcDadosTomador origemTomador = origemDecl.Tomador;
 
                     if (origemTomador.IdentificacaoTomador != null)
                     {
