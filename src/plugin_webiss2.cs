@@ -444,10 +444,10 @@ namespace plugins
                     // BeltaroEnviarLoteRpsSincrono, where the protocol handed back was the
                     // CodigoVerificacao.
                     string nome = envio.ConsultarLoteRpsEnvio.Prestador.CpfCnpj.Item + "." + envio.ConsultarLoteRpsEnvio.Protocolo;
-                    System.IO.StreamReader linha = new System.IO.StreamReader(CaminhoControle(nome));
+                    System.IO.StreamReader leitor = new System.IO.StreamReader(CaminhoControle(nome));
 
-                    strRespostaXML = linha.ReadToEnd();
-                    linha.Close();
+                    strRespostaXML = leitor.ReadToEnd();
+                    leitor.Close();
                 }
                 catch (Exception e)
                 {
@@ -481,10 +481,10 @@ namespace plugins
 
                     if (nList != null && nList.Count > 0)
                     {
-                        string nomeNota = MontaCompNfse(strRespostaXML, envio.ConsultarLoteRpsEnvio.Prestador.CpfCnpj.Item);
+                        string compNfse = MontaCompNfse(strRespostaXML, envio.ConsultarLoteRpsEnvio.Prestador.CpfCnpj.Item);
                         // A stored note answers Situacao 4 with ListaNfse; stored messages answer
                         // Situacao 3; a parse failure answers Situacao 1.
-                        resposta = "<?xml version=\"1.0\" encoding=\"UTF-8\"?><ConsultarLoteRpsResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><Situacao>4</Situacao><ListaNfse>" + nomeNota + "</ListaNfse></ConsultarLoteRpsResposta>";
+                        resposta = "<?xml version=\"1.0\" encoding=\"UTF-8\"?><ConsultarLoteRpsResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><Situacao>4</Situacao><ListaNfse>" + compNfse + "</ListaNfse></ConsultarLoteRpsResposta>";
                     }
                     else
                     {
@@ -583,10 +583,10 @@ namespace plugins
                     // This must match the cnpj.numero.serie.tipo name written for the first RPS of
                     // a synchronous batch.
                     string nome = envio.ConsultarNfseRpsEnvio.Prestador.CpfCnpj.Item + "." + envio.ConsultarNfseRpsEnvio.IdentificacaoRps.Numero + "." + envio.ConsultarNfseRpsEnvio.IdentificacaoRps.Serie + "." + envio.ConsultarNfseRpsEnvio.IdentificacaoRps.Tipo;
-                    System.IO.StreamReader linha = new System.IO.StreamReader(CaminhoControle(nome));
+                    System.IO.StreamReader leitor = new System.IO.StreamReader(CaminhoControle(nome));
 
-                    strRespostaXML = linha.ReadToEnd();
-                    linha.Close();
+                    strRespostaXML = leitor.ReadToEnd();
+                    leitor.Close();
                 }
                 catch (Exception e)
                 {
@@ -617,8 +617,8 @@ namespace plugins
 
                     if (nList != null && nList.Count > 0)
                     {
-                        string nomeNota = MontaCompNfse(strRespostaXML, envio.ConsultarNfseRpsEnvio.Prestador.CpfCnpj.Item);
-                        resposta = "<?xml version=\"1.0\" encoding=\"UTF-8\"?><ConsultarNfseRpsResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\">" + nomeNota + "</ConsultarNfseRpsResposta>";
+                        string compNfse = MontaCompNfse(strRespostaXML, envio.ConsultarNfseRpsEnvio.Prestador.CpfCnpj.Item);
+                        resposta = "<?xml version=\"1.0\" encoding=\"UTF-8\"?><ConsultarNfseRpsResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\">" + compNfse + "</ConsultarNfseRpsResposta>";
                     }
                     else
                     {
@@ -731,10 +731,10 @@ namespace plugins
                     // form used when the file was written. A range query therefore returns at most
                     // that one note.
                     string nome = envio.ConsultarNfseFaixaEnvio.Prestador.CpfCnpj.Item + "." + envio.ConsultarNfseFaixaEnvio.Faixa.NumeroNfseFinal;
-                    System.IO.StreamReader linha = new System.IO.StreamReader(CaminhoControle(nome));
+                    System.IO.StreamReader leitor = new System.IO.StreamReader(CaminhoControle(nome));
 
-                    strRespostaXML = linha.ReadToEnd();
-                    linha.Close();
+                    strRespostaXML = leitor.ReadToEnd();
+                    leitor.Close();
                 }
                 catch (Exception e)
                 {
@@ -764,8 +764,8 @@ namespace plugins
 
                     if (nList != null && nList.Count > 0)
                     {
-                        string nomeNota = MontaCompNfse(strRespostaXML, envio.ConsultarNfseFaixaEnvio.Prestador.CpfCnpj.Item);
-                        resposta = "<?xml version=\"1.0\" encoding=\"UTF-8\"?><ConsultarNfseFaixaResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><ListaNfse>" + nomeNota + "</ListaNfse></ConsultarNfseFaixaResposta>";
+                        string compNfse = MontaCompNfse(strRespostaXML, envio.ConsultarNfseFaixaEnvio.Prestador.CpfCnpj.Item);
+                        resposta = "<?xml version=\"1.0\" encoding=\"UTF-8\"?><ConsultarNfseFaixaResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><ListaNfse>" + compNfse + "</ListaNfse></ConsultarNfseFaixaResposta>";
                     }
                     else
                     {
