@@ -508,7 +508,7 @@ namespace plugins
             }
 
             //Se o protocolo da consulta for no formato NUMERORPS.SERIERPS, busca NFSE
-            else if (envio.ConsultarLoteRpsEnvio.Protocolo.Contains(".") == true)
+            else if (envio.ConsultarLoteRpsEnvio.Protocolo.Contains("."))
             {
                 BeltaroConsultarNfseRps(ConverteBeltaroConsultarLoteRpsEnvio(envio), url, certificado, ref resposta);
                 resposta = ConverteConsultarNfseRpsRespostaEmConsultarLoteRpsResposta(resposta);
@@ -1050,7 +1050,7 @@ namespace plugins
                 // when the source flag was false.
                 if (origemServico.IssRetido == 1)
                 {
-                    destinoValores.ValorIss = (decimal)0.00;
+                    destinoValores.ValorIss = 0m;
                     destinoValores.ValorIssSpecified = false;
                 }
                 else
@@ -1073,9 +1073,9 @@ namespace plugins
                 // any letter case.
                 if (naoEnviaAliquotaSN.Equals("sim", StringComparison.OrdinalIgnoreCase) && origemDecl.OptanteSimplesNacional == 2)
                 {
-                    destinoValores.ValorIss = (decimal)0;
+                    destinoValores.ValorIss = 0m;
                     destinoValores.ValorIssSpecified = false;
-                    destinoValores.Aliquota = (decimal)0;
+                    destinoValores.Aliquota = 0m;
                     destinoValores.AliquotaSpecified = false;
                 }
 
@@ -1271,7 +1271,7 @@ namespace plugins
 
                 if (origemServico.IssRetido == 1)
                 {
-                    destinoValores.ValorIss = (decimal)0.00;
+                    destinoValores.ValorIss = 0m;
                     destinoValores.ValorIssSpecified = false;
                 }
                 else
@@ -1290,9 +1290,9 @@ namespace plugins
                 string naoEnviaAliquotaSN = Funcoes.FunGenericas.BuscaComplementosConfigurador(envio.ComplementoLote.DadosPrestador.IdentificacaoPrestador.CpfCnpj.Item, "naoEnviaAliquotaSN");
                 if (naoEnviaAliquotaSN.Equals("sim", StringComparison.OrdinalIgnoreCase) && origemDecl.OptanteSimplesNacional == 2)
                 {
-                    destinoValores.ValorIss = (decimal)0;
+                    destinoValores.ValorIss = 0m;
                     destinoValores.ValorIssSpecified = false;
-                    destinoValores.Aliquota = (decimal)0;
+                    destinoValores.Aliquota = 0m;
                     destinoValores.AliquotaSpecified = false;
                 }
 
@@ -1802,12 +1802,12 @@ namespace plugins
                 nfseDest.ValoresNfse.BaseCalculoSpecified = false;
                 nfseDest.ValoresNfse.AliquotaSpecified = false;
                 nfseDest.ValoresNfse.ValorIssSpecified = false;
-                nfseDest.ValoresNfse.ValorLiquidoNfse = (decimal)((decimal)orig.Servico.Valores.ValorServicos
-                            - (orig.Servico.Valores.ValorPisSpecified ? orig.Servico.Valores.ValorPis : (decimal)0.00)
-                            - (orig.Servico.Valores.ValorCofinsSpecified ? orig.Servico.Valores.ValorCofins : (decimal)0.00)
-                            - (orig.Servico.Valores.ValorInssSpecified ? orig.Servico.Valores.ValorInss : (decimal)0.00)
-                            - (orig.Servico.Valores.ValorIrSpecified ? orig.Servico.Valores.ValorIr : (decimal)0.00)
-                            - (orig.Servico.Valores.ValorCsllSpecified ? orig.Servico.Valores.ValorCsll : (decimal)0.00));
+                nfseDest.ValoresNfse.ValorLiquidoNfse = orig.Servico.Valores.ValorServicos
+                            - (orig.Servico.Valores.ValorPisSpecified ? orig.Servico.Valores.ValorPis : 0m)
+                            - (orig.Servico.Valores.ValorCofinsSpecified ? orig.Servico.Valores.ValorCofins : 0m)
+                            - (orig.Servico.Valores.ValorInssSpecified ? orig.Servico.Valores.ValorInss : 0m)
+                            - (orig.Servico.Valores.ValorIrSpecified ? orig.Servico.Valores.ValorIr : 0m)
+                            - (orig.Servico.Valores.ValorCsllSpecified ? orig.Servico.Valores.ValorCsll : 0m);
             }
 
             nfseDest.ValorCreditoSpecified = false;
@@ -2015,7 +2015,7 @@ namespace plugins
             // VerificaNumeroNfseParam.
             if (compAno.Equals("sim"))
             {
-                numeroNfse = (retornaNumeroNfse(nList[0].InnerText));
+                numeroNfse = retornaNumeroNfse(nList[0].InnerText);
                 nfsecomum.Log.WriteLine("numeroNfseANO: " + numeroNfse);
             }
             else
@@ -2108,7 +2108,7 @@ namespace plugins
         /// </summary>
         public static string LoteNaoProcessado(String sit)
         {
-            return "<?xml version=\"1.0\" encoding=\"UTF-8\"?><ConsultarLoteRpsResposta xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><Situacao>" + sit.ToString()
+            return "<?xml version=\"1.0\" encoding=\"UTF-8\"?><ConsultarLoteRpsResposta xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><Situacao>" + sit
                 + "</Situacao><ListaMensagemRetorno><MensagemRetorno><Codigo>E99</Codigo><Mensagem>"
                 + (sit.Equals("1") ? "Lote não Recebido." : "Lote não Processado.")
                 + "</Mensagem><Correcao>Consulte o lote novamente mais tarde</Correcao></MensagemRetorno></ListaMensagemRetorno></ConsultarLoteRpsResposta>";
@@ -2261,7 +2261,7 @@ namespace plugins
             // CompNfse replacements match only tags written without attributes or prefixes, which
             // is how MontaCompNfse writes them.
             resposta = resposta.Replace("ConsultarNfseRpsResposta", "ConsultarLoteRpsResposta");
-            if (resposta.Contains("CodigoVerificacao") == true)
+            if (resposta.Contains("CodigoVerificacao"))
             {
                 resposta = resposta.Replace("<CompNfse>", "<Situacao>4</Situacao><ListaNfse><CompNfse>");
                 resposta = resposta.Replace("</CompNfse>", "</CompNfse></ListaNfse>");
