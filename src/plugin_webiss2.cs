@@ -132,8 +132,6 @@ namespace plugins
             XmlNodeList nListNumeroLote = null;
             XmlNodeList nListDataRecebimento = null;
             XmlNodeList nListerro = null;
-            XmlNodeList nListcodigo = null;
-            XmlNodeList nListmensagem = null;
 
             try
             {
@@ -144,8 +142,6 @@ namespace plugins
                 nListNumeroLote = doc.GetElementsByTagName("NumeroLote", "*");
                 nListDataRecebimento = doc.GetElementsByTagName("DataRecebimento", "*");
                 nListerro = doc.GetElementsByTagName("MensagemRetorno", "*");
-                nListcodigo = doc.GetElementsByTagName("Codigo", "*");
-                nListmensagem = doc.GetElementsByTagName("Mensagem", "*");
 
                 // A reply with Protocolo is assumed to also carry NumeroLote and DataRecebimento;
                 // a missing one yields null at [0], and the catch answers E99. A reply with
@@ -261,15 +257,11 @@ namespace plugins
                     XmlNodeList nListNumero = null;
                     XmlNodeList nListDataEmissao = null;
                     XmlNodeList nListCodigoVerificacao = null;
-                    XmlNodeList nListcodigo = null;
-                    XmlNodeList nListmensagem = null;
                     XmlNodeList nListerro = null;
                     doc.LoadXml(strRespostaXML);
                     nListNumero = doc.GetElementsByTagName("Numero", "*");
                     nListDataEmissao = doc.GetElementsByTagName("DataEmissao", "*");
                     nListCodigoVerificacao = doc.GetElementsByTagName("CodigoVerificacao", "*");
-                    nListcodigo = doc.GetElementsByTagName("Codigo", "*");
-                    nListmensagem = doc.GetElementsByTagName("Mensagem", "*");
                     nListerro = doc.GetElementsByTagName("MensagemRetorno", "*");
 
                     string NumeroLote = envio.EnviarLoteRpsEnvio.LoteRps.NumeroLote;
@@ -315,14 +307,13 @@ namespace plugins
                         Devolve2.Close();                        
 
                         //destrincha xml e grava com o nome da NFSE (ano + número com zeros à esquerda)
-                        DateTime d = new DateTime();
                         // This third control file is read by BeltaroConsultarNfse through
                         // Faixa.NumeroNfseFinal, so that value must arrive in this same form. The
                         // year of DataEmissao is followed by the note number padded to 11 digits:
                         // Numero 123 becomes the four year digits plus "00000000123", 15
                         // characters in all. DateTime.Parse uses the current culture. A Numero
                         // longer than 11 digits is kept whole by PadLeft.
-                        d = DateTime.Parse(nListDataEmissao[0].InnerText);
+                        DateTime d = DateTime.Parse(nListDataEmissao[0].InnerText);
                         string mod = d.Year.ToString();
                         string nota = nListNumero[0].InnerText;
                         nota = nota.PadLeft(11, '0');
@@ -401,8 +392,6 @@ namespace plugins
                     else if (nListerro != null && nListerro.Count > 0)
                     {
                         strRespostaXML = "";
-                        XmlNodeList nListcodigo = doc.GetElementsByTagName("Codigo", "*");
-                        XmlNodeList nListmensagem = doc.GetElementsByTagName("Mensagem", "*");
                         foreach (XmlNode no in nListerro)
                         {
                             strRespostaXML = strRespostaXML + "<MensagemRetorno><Codigo>" + System.Security.SecurityElement.Escape(no.ChildNodes.Item(0).InnerText) + "</Codigo><Mensagem>" + System.Security.SecurityElement.Escape(no.ChildNodes.Item(1).InnerText) + "</Mensagem><Correcao>" + System.Security.SecurityElement.Escape(no.ChildNodes.Item(2).InnerText) + "</Correcao></MensagemRetorno>";
@@ -1720,7 +1709,6 @@ namespace plugins
         private void ConverteListaMensagemRetorno(string psXmlResp, nfsetipos.ListaMensagemRetorno dest, ref sbyte piSituacao)
         {
             XmlDocument doc = new XmlDocument();
-            doc = new XmlDocument();
             doc.XmlResolver = null;
             doc.LoadXml(psXmlResp);
             XmlNodeList nListerro = doc.GetElementsByTagName("MensagemRetorno", "*");
@@ -1791,8 +1779,7 @@ namespace plugins
             nfseDest.NfseSubstituida = null;
             nfseDest.OutrasInformacoes = null;
 
-            nfse_webiss2.tcInfDeclaracaoPrestacaoServico orig = new nfse_webiss2.tcInfDeclaracaoPrestacaoServico();
-            orig = nfseOrig.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico;
+            nfse_webiss2.tcInfDeclaracaoPrestacaoServico orig = nfseOrig.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico;
 
             if (orig.Servico != null && orig.Servico.Valores != null)
             {
@@ -1850,7 +1837,6 @@ namespace plugins
 
                 // The format and parse round trip keeps only the day. An emission at 14:30 comes
                 // back as midnight of the same day.
-                string dat = orig.Rps.DataEmissao.ToString("dd/MM/yyyy");
                 System.Globalization.CultureInfo MyCultureInfo = System.Globalization.CultureInfo.InvariantCulture;
                 infdecla.Rps.DataEmissao = DateTime.ParseExact(orig.Rps.DataEmissao.ToString("dd/MM/yyyy"), "dd/MM/yyyy", MyCultureInfo);
                 // Status is always reported as 1, and any substituted RPS is dropped.
@@ -2060,8 +2046,7 @@ namespace plugins
 
             if (nListNfseSub != null && nListNfseSub.Count > 0)
             {
-                string numeroNFSE = "";
-                numeroNFSE = VerificaNumeroNfseParam(cnpj, nListNfseSub[0].InnerText);
+                string numeroNFSE = VerificaNumeroNfseParam(cnpj, nListNfseSub[0].InnerText);
                 strXml = strXml + "<NfseSubstituida>" + numeroNFSE + "</NfseSubstituida>";
             }
 
@@ -2166,9 +2151,7 @@ namespace plugins
             // the document in the Cnpj or Cpf element the request named.
             string dataHora = DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss");
 
-            string numeroNFSE = "";
-
-            numeroNFSE = VerificaNumeroNfseParam(cnpj, NumNFSe);
+            string numeroNFSE = VerificaNumeroNfseParam(cnpj, NumNFSe);
 
             string strXml = "<RetCancelamento><NfseCancelamento versao=\"2.01\"><Confirmacao><Pedido><InfPedidoCancelamento><IdentificacaoNfse><Numero>" + numeroNFSE
                         + "</Numero><CpfCnpj><" + tipoDocumento + ">" + cnpj + "</" + tipoDocumento + "></CpfCnpj><InscricaoMunicipal>"
