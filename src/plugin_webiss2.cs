@@ -284,9 +284,9 @@ namespace plugins
                         // StreamWriter(path) overwrites an existing file of the same name, so
                         // sending again with the same verification code replaces the stored reply.
                         string nomearq = envio.EnviarLoteRpsEnvio.LoteRps.CpfCnpj.Item + "." + nListCodigoVerificacao[0].InnerText;
-                        System.IO.StreamWriter Devolve = new System.IO.StreamWriter(CaminhoControle(nomearq));
-                        Devolve.WriteLine(strRespostaXML);
-                        Devolve.Close();
+                        System.IO.StreamWriter arquivoProtocolo = new System.IO.StreamWriter(CaminhoControle(nomearq));
+                        arquivoProtocolo.WriteLine(strRespostaXML);
+                        arquivoProtocolo.Close();
 
                         //Destrincha xml e grava com o nome do RPS utilizado
                         string numero = envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Numero;
@@ -302,9 +302,9 @@ namespace plugins
                         // of the batch gets a file; other RPS in the same batch have none, and
                         // their file-based queries report the file as missing.
                         nomearq = envio.EnviarLoteRpsEnvio.LoteRps.CpfCnpj.Item + "." + numero + "." + serie + "." + tipo;
-                        System.IO.StreamWriter Devolve2 = new System.IO.StreamWriter(CaminhoControle(nomearq));
-                        Devolve2.WriteLine(strRespostaXML);
-                        Devolve2.Close();                        
+                        System.IO.StreamWriter arquivoRps = new System.IO.StreamWriter(CaminhoControle(nomearq));
+                        arquivoRps.WriteLine(strRespostaXML);
+                        arquivoRps.Close();                        
 
                         //destrincha xml e grava com o nome da NFSE (ano + número com zeros à esquerda)
                         // This third control file is read by BeltaroConsultarNfse through
@@ -314,18 +314,18 @@ namespace plugins
                         // characters in all. DateTime.Parse uses the current culture. A Numero
                         // longer than 11 digits is kept whole by PadLeft.
                         DateTime d = DateTime.Parse(nListDataEmissao[0].InnerText);
-                        string mod = d.Year.ToString();
+                        string ano = d.Year.ToString();
                         string nota = nListNumero[0].InnerText;
                         nota = nota.PadLeft(11, '0');
-                        nota = mod + nota;
+                        nota = ano + nota;
 
                         if (!System.IO.Directory.Exists("controle"))
                             System.IO.Directory.CreateDirectory("controle");
 
                         nomearq = envio.EnviarLoteRpsEnvio.LoteRps.CpfCnpj.Item + "." + nota;
-                        System.IO.StreamWriter nfs = new System.IO.StreamWriter(CaminhoControle(nomearq));
-                        nfs.WriteLine(strRespostaXML);
-                        nfs.Close();
+                        System.IO.StreamWriter arquivoNfse = new System.IO.StreamWriter(CaminhoControle(nomearq));
+                        arquivoNfse.WriteLine(strRespostaXML);
+                        arquivoNfse.Close();
                     }
                     else
                     {
@@ -2024,7 +2024,7 @@ namespace plugins
                 }
             }
 
-            string optanteSimples = "2";
+            string incentivoFiscal = "2";
             XmlNodeList nListdata = doc.GetElementsByTagName("DataEmissao", "*");
             XmlNodeList nListcod = doc.GetElementsByTagName("CodigoVerificacao", "*");
             string nfsedata = "";
@@ -2057,7 +2057,7 @@ namespace plugins
             if (nListSN != null && nListSN.Count > 0) strXml = strXml + "<OptanteSimplesNacional>" + nListSN[0].InnerText + "</OptanteSimplesNacional>";
 
             // IncentivoFiscal is always written as 2, from the fixed value set above.
-            strXml = strXml + "<IncentivoFiscal>" + optanteSimples + "</IncentivoFiscal>";
+            strXml = strXml + "<IncentivoFiscal>" + incentivoFiscal + "</IncentivoFiscal>";
             strXml += "</InfDeclaracaoPrestacaoServico></DeclaracaoPrestacaoServico></InfNfse></Nfse></CompNfse>";
 
             return strXml;
